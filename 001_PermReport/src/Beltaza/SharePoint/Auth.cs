@@ -1,0 +1,18 @@
+using Microsoft.SharePoint.Client;
+using System.Security;
+using Microsoft.IdentityModel.Protocols.WSTrust;
+using Microsoft.IdentityModel.Web;
+using System.Runtime.Serialization.Json;
+using System.Security.Cryptography;
+using System.ServiceModel;
+using System.ServiceModel.Security;
+
+namespace Beltaza.SharePoint
+{
+    internal class Auth
+    {
+        public Auth()
+        {
+        }
+    }
+}
