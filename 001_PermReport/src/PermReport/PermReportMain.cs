@@ -149,7 +149,7 @@ namespace PermReport
                                         w4 => w4.Webs.Include(
                                             w5 => w5.Title,
                                             w5 => w5.ServerRelativeUrl,
-                                            w5 => w4.HasUniqueRoleAssignments
+                                            w5 => w5.HasUniqueRoleAssignments
                                         )
                                     )
                                 )

@@ -1,7 +1,6 @@
 using Microsoft.SharePoint.Client;
 using System.Security;
 using Microsoft.IdentityModel.Protocols.WSTrust;
-using Microsoft.IdentityModel.Web;
 using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 using System.ServiceModel;
