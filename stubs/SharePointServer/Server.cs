@@ -153,7 +153,7 @@ namespace SharePointServer
             XNamespace a = "http://www.w3.org/2005/08/addressing", t = "http://schemas.xmlsoap.org/ws/2005/02/trust",
                 wsse = "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd";
             return new XElement(Soap + "Envelope", new XAttribute(XNamespace.Xmlns + "s", Soap.NamespaceName),
-                new XElement(Soap + "Header", new XElement(a + "Action", t + "/RSTR/Issue")),
+                new XElement(Soap + "Header", new XElement(a + "Action", t.NamespaceName + "/RSTR/Issue")),
                 new XElement(Soap + "Body", new XElement(t + "RequestSecurityTokenResponse",
                     new XElement(t + "RequestedSecurityToken", new XElement(wsse + "BinarySecurityToken", new XAttribute("Id", "Compact0"), token)))));
         }

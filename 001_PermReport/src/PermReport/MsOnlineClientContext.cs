@@ -79,7 +79,7 @@ namespace PermReport
 
             XElement reply = XElement.Parse(message.GetReaderAtBodyContents().ReadOuterXml());
             XElement token = reply.Descendants(wsse + "BinarySecurityToken").FirstOrDefault();
-            if (message.IsFault || token == null)
+            if (token == null)
             {
                 throw new UnauthorizedAccessException("Office 365 へのサインインに失敗しました: " + string.Concat(reply.Descendants().Where(d => d.Name.LocalName == "Text").Select(d => d.Value)));
             }
