@@ -5,7 +5,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Net;
@@ -74,12 +73,6 @@ namespace Microsoft.SharePoint.Client
             request.ContentType = "text/xml; charset=utf-8";
             request.Credentials = Credentials;
             request.PreAuthenticate = true;
-            var cred = Credentials == null ? null : Credentials.GetCredential(request.RequestUri, "Basic");
-            if (cred != null && !string.IsNullOrEmpty(cred.UserName))
-            {
-                string user = string.IsNullOrEmpty(cred.Domain) ? cred.UserName : cred.Domain + "\\" + cred.UserName;
-                request.Headers[HttpRequestHeader.Authorization] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":" + cred.Password));
-            }
             var handler = ExecutingWebRequest;
             if (handler != null) handler(this, new WebRequestEventArgs(new WebRequestExecutor(request)));
 
