@@ -4,7 +4,7 @@ using System.Data;
 using System.Diagnostics;
 using System.Windows.Forms;
 using System.IO;
-using PermReport.Program;
+using static PermReport.Program;
 using System.Collections.Generic;
 
 namespace PermReportUI

@@ -1,5 +1,5 @@
 using System;
-using PermReport.Program;
+using static PermReport.Program;
 using System.Diagnostics;
 using System.Text.RegularExpressions;
 
