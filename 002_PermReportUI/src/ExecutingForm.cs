@@ -167,7 +167,7 @@ namespace PermReportUI
                                     // Only the last URL (or a non-spgroup run) finishes the form.
                                     // For example, with "a,b,c" the exit handler chains twice
                                     // before reaching this branch.
-                                    if (SelectedType != typeName.spgroup || listUrls.Count <= 1)
+                                    if (SelectedType != typeName.spgroup || listUrls.Count <= 1 || bCloseButton)
                                     {
                                         if (!Disposing && !IsDisposed)
                                         {
