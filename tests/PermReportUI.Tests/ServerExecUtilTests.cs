@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Text.RegularExpressions;
-using System.Threading;
 using System.Xml.Linq;
+using PermReport.Tests;
 using Xunit;
 using static PermReport.Program;
 using AuthType = PermReportUI.LoginInfoForm.AuthType;
@@ -14,64 +11,38 @@ using AuthType = PermReportUI.LoginInfoForm.AuthType;
 namespace PermReportUI.Tests
 {
     /// <summary>
-    /// The stand-in server on a free port with the sample site and two more accounts whose password has
-    /// quotes, a space and a trailing backslash. PermReport.exe beside the tests signs in to Office 365 there.
+    /// The console tests' stand-in with the sample site and two more accounts whose password has quotes,
+    /// a space and a trailing backslash. ServerExecUtil starts its copy of PermReport.exe.
     /// </summary>
-    public sealed class StandIn : IDisposable
+    public sealed class StandInFixture : IDisposable
     {
         public const string Password = "Pa\\\"ss word\"\\";
-        static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
-        public readonly string Dir = Path.Combine(Path.GetTempPath(), "permreportui-" + Guid.NewGuid().ToString("N"));
-        public readonly string Url;
-        private readonly Process _server;
+        public readonly StandIn Server;
 
-        public StandIn()
+        public StandInFixture()
         {
-            Directory.CreateDirectory(Dir);
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            Url = "http://127.0.0.1:" + port + "/sites/dev";
-
-            XElement site = XElement.Load(Path.Combine(Bin, "site.xml"));
+            XElement site = XElement.Parse(StandIn.Sample);
             site.AddFirst(new XElement("Account", new XAttribute("LoginName", "CONTOSO\\erin"), new XAttribute("Password", Password)),
                           new XElement("Account", new XAttribute("LoginName", "dave@contoso.onmicrosoft.com"), new XAttribute("Password", Password), new XAttribute("Cloud", "true")));
-            string siteFile = Path.Combine(Dir, "site.xml");
-            site.Save(siteFile);
-
-            string config = Path.Combine(Bin, "PermReport.exe.config");
-            File.WriteAllText(config, Regex.Replace(File.ReadAllText(config), "(\"MsOnlineStsUrl\" value=\")[^\"]*", "${1}http://127.0.0.1:" + port + "/extSTS.srf"));
+            Server = new StandIn(site.ToString());
             // ServerExecUtil starts "PermReport.exe" from the current directory under Mono
-            Environment.CurrentDirectory = Bin;
-
-            _server = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, "SharePointServer.exe") + "\" " + port + " \"" + siteFile + "\"")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            });
-            _server.BeginOutputReadLine();
-            for (int i = 0; i < 100; i++)
-            {
-                try { using (new TcpClient("127.0.0.1", port)) return; }
-                catch (SocketException) { Thread.Sleep(100); }
-            }
-            throw new Exception("The stand-in server did not start.");
+            Environment.CurrentDirectory = Server.Dir;
         }
+
+        public string Dir { get { return Server.Dir; } }
+        public string Url { get { return Server.Url("/sites/dev"); } }
 
         public void Dispose()
         {
-            try { _server.Kill(); } catch (InvalidOperationException) { }
-            _server.Dispose();
-            Directory.Delete(Dir, true);
+            Server.Dispose();
         }
     }
 
-    public class ServerExecUtilTests : IClassFixture<StandIn>
+    public class ServerExecUtilTests : IClassFixture<StandInFixture>
     {
-        private readonly StandIn _standIn;
+        private readonly StandInFixture _standIn;
 
-        public ServerExecUtilTests(StandIn standIn)
+        public ServerExecUtilTests(StandInFixture standIn)
         {
             _standIn = standIn;
         }
@@ -90,9 +61,9 @@ namespace PermReportUI.Tests
 
         [Theory]
         [InlineData(AuthType.SingleSignIn, "", "", "", 0)]
-        [InlineData(AuthType.Office365, "dave@contoso.onmicrosoft.com", "", StandIn.Password, 0)]
-        [InlineData(AuthType.Office365, "dave@contoso.onmicrosoft.com", "", StandIn.Password + "x", 1)]
-        [InlineData(AuthType.UserPassword, "erin", "CONTOSO", StandIn.Password, 0)]
+        [InlineData(AuthType.Office365, "dave@contoso.onmicrosoft.com", "", StandInFixture.Password, 0)]
+        [InlineData(AuthType.Office365, "dave@contoso.onmicrosoft.com", "", StandInFixture.Password + "x", 1)]
+        [InlineData(AuthType.UserPassword, "erin", "CONTOSO", StandInFixture.Password, 0)]
         [InlineData(AuthType.UserPassword, "erin", "CONTOSO", "Pa\\\"ss word\"", 1)]
         public void LoginArgumentsReachPermReport(AuthType auth, string user, string dom, string pass, int exitCode)
         {
