@@ -33,23 +33,24 @@ namespace Microsoft.SharePoint.Client
         {
             XElement sel;
             if (!_pending.TryGetValue(clientObject, out sel)) _pending[clientObject] = sel = new XElement("S");
-            foreach (var r in retrievals) Select(r.Body, sel);
+            foreach (var r in retrievals) Select(r, sel, null);
         }
 
-        private static XElement Select(Expression e, XElement sel)
+        /// <summary>Each expression may read from its own lambda's parameter only; any other is not supported.</summary>
+        private static XElement Select(Expression e, XElement sel, ParameterExpression own)
         {
             while (e.NodeType == ExpressionType.Convert || e.NodeType == ExpressionType.Quote) e = ((UnaryExpression)e).Operand;
-            if (e is LambdaExpression) return Select(((LambdaExpression)e).Body, sel);
-            if (e is ParameterExpression) return sel;
+            if (e is LambdaExpression) return Select(((LambdaExpression)e).Body, sel, ((LambdaExpression)e).Parameters[0]);
+            if (e == own) return sel;
             var m = e as MemberExpression;
-            if (m != null) return Field(Select(m.Expression, sel), m.Member.Name);
+            if (m != null) return Field(Select(m.Expression, sel, own), m.Member.Name);
             var call = e as MethodCallExpression;
             if (call != null && call.Method.Name == "get_Item")
-                return Field(Select(call.Object, sel), (string)((ConstantExpression)call.Arguments[0]).Value);
+                return Field(Select(call.Object, sel, own), (string)((ConstantExpression)call.Arguments[0]).Value);
             if (call != null && call.Method.Name == "Include")
             {
-                var items = Select(call.Arguments[0], sel);
-                foreach (var r in ((NewArrayExpression)call.Arguments[1]).Expressions) Select(r, items);
+                var items = Select(call.Arguments[0], sel, own);
+                foreach (var r in ((NewArrayExpression)call.Arguments[1]).Expressions) Select(r, items, null);
                 return items;
             }
             throw new NotSupportedException("Unsupported expression: " + e);

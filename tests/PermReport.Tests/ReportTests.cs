@@ -103,7 +103,8 @@ namespace PermReport.Tests
             using (var sp = new StandIn())
             {
                 Assert.Equal(0, sp.Run("/type:spgroup", "/url:" + sp.Url("/sites/dev"), "/file:g.csv").Item1);
-                Assert.Equal(0, sp.Run("/type:spgroup", "/url:" + sp.Url("/sites/dev/teama"), "/file:g.csv").Item1);
+                // a value may also follow its switch after a space, a URL with its colons included
+                Assert.Equal(0, sp.Run("/type:spgroup", "/url", sp.Url("/sites/dev/teama"), "/file:g.csv").Item1);
                 var lines = sp.Lines("g.csv");
                 Assert.Equal(13, lines.Length);
                 Assert.Single(lines, GroupHeader);

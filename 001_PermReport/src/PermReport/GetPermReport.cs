@@ -67,7 +67,8 @@ namespace PermReport
         public Arguments(string[] Args)
         {
             Parameters = new StringDictionary();
-            Regex Spliter = new Regex(@"^-{1,2}|^/|=|:",
+            // = and : split only a text that starts with a switch, so a value such as a URL stays whole.
+            Regex Spliter = new Regex(@"^-{1,2}|^/|(?<=^(?:-{1,2}|/)[^=:]*)[=:]",
                 RegexOptions.IgnoreCase|RegexOptions.Compiled);
 
             // Strips at most one quote character, ' or ", from each end of a value.

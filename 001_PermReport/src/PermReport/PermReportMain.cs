@@ -307,6 +307,7 @@ namespace PermReport
                 {
                     Program.DebugLog("createContext(\"" + nextUrl + "\")");
                     // get data
+                    _ctx.Dispose();
                     createContext(nextUrl);
                     Program.DebugLog("re-call getWebProp");
                     // The recursion ends either when a level succeeds or when the URL shrinks to

@@ -25,7 +25,7 @@ namespace PermReport.test
             get
             {
                 Uri uri = new Uri(_sharePointSiteUrl);
-                return string.Format("{0}://{1}/", uri.Scheme, uri.Host);
+                return string.Format("{0}://{1}/", uri.Scheme, uri.Authority);
             }
         }
 
@@ -170,8 +170,8 @@ namespace PermReport.test
                 Wreply = sharePointRootUrl + "_trust/"
             };
 
-            // The token's AppliesTo is the _trust address.
-            var response = GetStsResponse(stsRootUri, sharePointSite.Wreply);
+            // The token's AppliesTo is the site's realm.
+            var response = GetStsResponse(stsRootUri, sharePointSite.Wtrealm);
 
             var request = WebRequest.Create(sharePointSite.Wreply) as HttpWebRequest;
             if (request != null)
