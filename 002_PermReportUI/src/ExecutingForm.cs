@@ -84,6 +84,8 @@ namespace PermReportUI
 
         private void ExecutingForm_FormClosing(object sender, FormClosingEventArgs e)
         {
+            // 閉じた後は複数URLの次の実行を始めない
+            bCloseButton = true;
             StopConsoleProcess();
         }
 
@@ -150,6 +152,8 @@ namespace PermReportUI
                         }
                         catch (Exception ex)
                         {
+                            // 閉じた画面(ウィンドウハンドルなし)には表示しない
+                            if (!IsHandleCreated) return;
                             MessageBox.Show(DebugMode ? ex.ToString() : ex.Message, "Error:100");
                             ConsoleOut("Error:100" + Environment.NewLine + (DebugMode ? ex.ToString() : ex.Message));
                         }
@@ -218,6 +222,10 @@ namespace PermReportUI
                                         try
                                         {
                                             exitcode = proc.ExitCode;
+                                            // The finished process is released once its output
+                                            // has been read to the end.
+                                            proc.WaitForExit();
+                                            proc.Dispose();
                                         }
                                         catch
                                         {
@@ -238,6 +246,8 @@ namespace PermReportUI
                         }
                         catch (Exception ex)
                         {
+                            // 閉じた画面(ウィンドウハンドルなし)には表示しない
+                            if (!IsHandleCreated) return;
                             MessageBox.Show(DebugMode ? ex.ToString() : ex.Message, "Error:200");
                             ConsoleOut("Error:100" + Environment.NewLine + (DebugMode ? ex.ToString() : ex.Message));
                         }
@@ -457,8 +467,8 @@ namespace PermReportUI
             csv.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
             if (csv.ShowDialog() != DialogResult.OK) return;
 
-            // AppendAllText adds to an existing file of the same name rather than replacing it.
-            File.AppendAllText(csv.FileName, tbConsoleOut.Text);
+            // An existing file of the same name is replaced, as the dialog asked.
+            File.WriteAllText(csv.FileName, tbConsoleOut.Text);
 
         }
    }

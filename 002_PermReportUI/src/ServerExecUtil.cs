@@ -83,17 +83,19 @@ namespace PermReportUI
             // プロセス起動
             proc.Start();
             // Output lines are delivered only after BeginOutputReadLine. The handler is attached
-            // before Start so no lines are missed. Standard error is redirected but never read.
+            // before Start so no lines are missed. Standard error is read and dropped, so a full
+            // pipe never blocks the child.
             proc.BeginOutputReadLine();
+            proc.BeginErrorReadLine();
 
             // Exitイベント待ち
             if (ExitHandler != null)
             {
                 // 終了イベントハンドラをセット
-                proc.EnableRaisingEvents = true;
-                // Exited is subscribed after Start. If the process exits very quickly, the event
-                // may still be raised once EnableRaisingEvents is set.
+                // Exited is subscribed before EnableRaisingEvents, so a process that has already
+                // exited still raises it.
                 proc.Exited += ExitHandler;
+                proc.EnableRaisingEvents = true;
             }
             else
             {

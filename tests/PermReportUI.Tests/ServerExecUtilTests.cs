@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
 using System.Xml.Linq;
 using PermReport.Tests;
 using Xunit;
@@ -96,6 +99,58 @@ namespace PermReportUI.Tests
 
             Assert.Equal(1, Run(string.Empty, AuthType.SingleSignIn, "", "", "", Path.Combine(_standIn.Dir, "none.csv"), _standIn.Url.Replace("/sites/dev", "/sites/none"), typeName.site, false, lines));
             Assert.Contains(lines, l => l != null && l.StartsWith("エラー: "));
+        }
+
+        [Fact]
+        public void ChildWritingMuchToStandardErrorStillEnds()
+        {
+            // a PermReport.exe that fills the standard error pipe before it ends
+            string dir = Directory.CreateDirectory(Path.Combine(_standIn.Dir, "noisy")).FullName;
+            File.WriteAllText(Path.Combine(dir, "PermReport.exe"), "#!/bin/sh\nhead -c 1000000 /dev/zero >&2\n");
+            Process.Start("chmod", "+x \"" + Path.Combine(dir, "PermReport.exe") + "\"").WaitForExit();
+            Environment.CurrentDirectory = dir;
+            try
+            {
+                using (Process proc = ServerExecUtil.createNewProcess(string.Empty, AuthType.SingleSignIn, "", "", "", "r.csv", _standIn.Url, typeName.site, false, 10000, null, null))
+                {
+                    Assert.True(proc.HasExited);
+                }
+            }
+            finally
+            {
+                Environment.CurrentDirectory = _standIn.Dir;
+            }
+        }
+
+        /// <summary>A group run over two URLs in the executing window, closed while it runs or left to finish.</summary>
+        [Theory]
+        [InlineData(true, 0)]
+        [InlineData(false, 13)]
+        public void GroupRunOverSeveralUrlsGoesOnUntilTheWindowCloses(bool closeWindow, int lines)
+        {
+            string file = Path.Combine(_standIn.Dir, Guid.NewGuid().ToString("N") + ".csv");
+            var ui = new Thread(() =>
+            {
+                using (var owner = new Form())
+                using (var closer = new System.Windows.Forms.Timer { Interval = 100 })
+                {
+                    // closes the message boxes and the results window, and the executing window once it has started the first URL
+                    closer.Tick += (s, e) => Application.OpenForms.Cast<Form>().Where(f => f != owner && (closeWindow || !(f is ExecutingForm))).ToList().ForEach(f => f.Close());
+                    owner.Shown += (s, e) =>
+                    {
+                        closer.Start();
+                        ExecutingForm.Show(typeName.spgroup, AuthType.SingleSignIn, "", "", "", _standIn.Url + "," + _standIn.Url, file, false, false, false, owner);
+                        // long enough for the second URL's run
+                        for (DateTime until = DateTime.Now.AddSeconds(8); DateTime.Now < until; Thread.Sleep(50)) Application.DoEvents();
+                        owner.Close();
+                    };
+                    Application.Run(owner);
+                }
+            });
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            ui.Join();
+            Assert.Equal(lines, File.Exists(file) ? File.ReadAllLines(file).Length : 0);
         }
     }
 }
