@@ -53,6 +53,8 @@ namespace PermReportUI
         /// the user confirms a stop.
         /// </summary>
         private Boolean bCloseButton = false;
+        // 複数URLの途中のURLで失敗したか
+        private Boolean bFailed = false;
 
         /// <summary>
         /// コンストラクタ(パス指定)
@@ -196,7 +198,7 @@ namespace PermReportUI
                                         catch
                                         {
                                         }
-                                        if (exitcode == 0)
+                                        if (exitcode == 0 && !bFailed)
                                         {
                                             // On success the results are shown modally and this
                                             // form closes afterwards. Any failure instead leaves
@@ -231,8 +233,9 @@ namespace PermReportUI
                                         {
                                         }
                                         // The finished URL is dropped, so the list shrinks by one
-                                        // per run until Count is 1. The exit code of the
-                                        // intermediate runs is read but not acted on.
+                                        // per run until Count is 1. A failed intermediate run
+                                        // makes the whole run end as failed after the last URL.
+                                        bFailed |= (exitcode != 0);
                                         listUrls.RemoveAt(0);
 
                                         // 連続して次の実行

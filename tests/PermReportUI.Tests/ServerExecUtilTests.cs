@@ -122,24 +122,35 @@ namespace PermReportUI.Tests
             }
         }
 
-        /// <summary>A group run over two URLs in the executing window, closed while it runs or left to finish.</summary>
+        /// <summary>A group run over two URLs in the executing window, closed while it runs or left to finish; the results window only after every URL succeeded.</summary>
         [Theory]
-        [InlineData(true, 0)]
-        [InlineData(false, 13)]
-        public void GroupRunOverSeveralUrlsGoesOnUntilTheWindowCloses(bool closeWindow, int lines)
+        [InlineData(true, "/sites/dev", 0, false)]
+        [InlineData(false, "/sites/dev", 13, true)]
+        [InlineData(false, "/sites/none", 7, false)]
+        public void GroupRunOverSeveralUrlsGoesOnUntilTheWindowCloses(bool closeWindow, string first, int lines, bool results)
         {
             string file = Path.Combine(_standIn.Dir, Guid.NewGuid().ToString("N") + ".csv");
+            var closed = new List<Form>();
             var ui = new Thread(() =>
             {
                 using (var owner = new Form())
                 using (var closer = new System.Windows.Forms.Timer { Interval = 100 })
                 {
-                    // closes the message boxes and the results window, and the executing window once it has started the first URL
-                    closer.Tick += (s, e) => Application.OpenForms.Cast<Form>().Where(f => f != owner && (closeWindow || !(f is ExecutingForm))).ToList().ForEach(f => f.Close());
+                    // closes the topmost window: a message box or the results window, and the executing window once it has
+                    // started the first URL, or once it has ended when it is left to run
+                    closer.Tick += (s, e) =>
+                    {
+                        Form top = Application.OpenForms.Cast<Form>().Last();
+                        if (top != owner && (closeWindow || !(top is ExecutingForm) || top.Controls.OfType<Button>().Any(b => b.Text == "閉じる")))
+                        {
+                            closed.Add(top);
+                            top.Close();
+                        }
+                    };
                     owner.Shown += (s, e) =>
                     {
                         closer.Start();
-                        ExecutingForm.Show(typeName.spgroup, AuthType.SingleSignIn, "", "", "", _standIn.Url + "," + _standIn.Url, file, false, false, false, owner);
+                        ExecutingForm.Show(typeName.spgroup, AuthType.SingleSignIn, "", "", "", _standIn.Server.Url(first) + "," + _standIn.Url, file, false, false, false, owner);
                         // long enough for the second URL's run
                         for (DateTime until = DateTime.Now.AddSeconds(8); DateTime.Now < until; Thread.Sleep(50)) Application.DoEvents();
                         owner.Close();
@@ -151,6 +162,7 @@ namespace PermReportUI.Tests
             ui.Start();
             ui.Join();
             Assert.Equal(lines, File.Exists(file) ? File.ReadAllLines(file).Length : 0);
+            Assert.Equal(results, closed.Any(f => f is ResultsForm));
         }
     }
 }
