@@ -29,7 +29,7 @@ namespace PermReportUI
         private void InitializeComponent()
         {
             this.progBar = new System.Windows.Forms.ProgressBar();
-            this.button1 = new System.Windows.Forms.Button();
+            this.btnStop = new System.Windows.Forms.Button();
             this.tbConsoleOut = new System.Windows.Forms.TextBox();
             this.label1 = new System.Windows.Forms.Label();
             this.process1 = new System.Diagnostics.Process();
@@ -48,20 +48,20 @@ namespace PermReportUI
             this.progBar.Style = System.Windows.Forms.ProgressBarStyle.Marquee;
             this.progBar.TabIndex = 0;
             // 
-            // button1
+            // btnStop
             // 
-            this.button1.Anchor = System.Windows.Forms.AnchorStyles.Top;
-            this.button1.BackColor = System.Drawing.Color.WhiteSmoke;
-            this.button1.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
-            this.button1.Font = new System.Drawing.Font("Meiryo UI", 13.74545F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(128)));
-            this.button1.Location = new System.Drawing.Point(207, 81);
-            this.button1.Margin = new System.Windows.Forms.Padding(4, 4, 4, 4);
-            this.button1.Name = "button1";
-            this.button1.Size = new System.Drawing.Size(333, 50);
-            this.button1.TabIndex = 1;
-            this.button1.Text = "中止";
-            this.button1.UseVisualStyleBackColor = false;
-            this.button1.Click += new System.EventHandler(this.btnStop_Click);
+            this.btnStop.Anchor = System.Windows.Forms.AnchorStyles.Top;
+            this.btnStop.BackColor = System.Drawing.Color.WhiteSmoke;
+            this.btnStop.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
+            this.btnStop.Font = new System.Drawing.Font("Meiryo UI", 13.74545F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(128)));
+            this.btnStop.Location = new System.Drawing.Point(207, 81);
+            this.btnStop.Margin = new System.Windows.Forms.Padding(4, 4, 4, 4);
+            this.btnStop.Name = "btnStop";
+            this.btnStop.Size = new System.Drawing.Size(333, 50);
+            this.btnStop.TabIndex = 1;
+            this.btnStop.Text = "中止";
+            this.btnStop.UseVisualStyleBackColor = false;
+            this.btnStop.Click += new System.EventHandler(this.btnStop_Click);
             // 
             // tbConsoleOut
             // 
@@ -126,7 +126,7 @@ namespace PermReportUI
             this.Controls.Add(this.btnSave);
             this.Controls.Add(this.label1);
             this.Controls.Add(this.tbConsoleOut);
-            this.Controls.Add(this.button1);
+            this.Controls.Add(this.btnStop);
             this.Controls.Add(this.progBar);
             this.Font = new System.Drawing.Font("Meiryo UI", 9.163636F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(128)));
             this.Margin = new System.Windows.Forms.Padding(4, 4, 4, 4);
@@ -146,7 +146,7 @@ namespace PermReportUI
         #endregion
 
         private System.Windows.Forms.ProgressBar progBar;
-        private System.Windows.Forms.Button button1;
+        private System.Windows.Forms.Button btnStop;
         private System.Windows.Forms.TextBox tbConsoleOut;
         private System.Windows.Forms.Label label1;
         private System.Diagnostics.Process process1;

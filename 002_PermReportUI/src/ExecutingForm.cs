@@ -49,7 +49,7 @@ namespace PermReportUI
         private List<string> listUrls;
 
         /// <summary>
-        /// Switches button1 from asking to stop to closing the form. It is set once the run ends or
+        /// Switches btnStop from asking to stop to closing the form. It is set once the run ends or
         /// the user confirms a stop.
         /// </summary>
         private Boolean bCloseButton = false;
@@ -183,7 +183,7 @@ namespace PermReportUI
                                             // ProgressBarの進行を停止し、停止した状態で0にするとアニメーションが進まないので
                                             progBar.MarqueeAnimationSpeed = 0; //AnimationをOffにして停止した状態に
 
-                                            button1.Text = "閉じる";
+                                            btnStop.Text = "閉じる";
                                         }
 
                                         // Exitcodeを取得し、0以外の時、エラー表示
@@ -382,7 +382,7 @@ namespace PermReportUI
                         DialogResult dialogResult = MessageBox.Show(this, "処理を中止しますか？", string.Empty, MessageBoxButtons.YesNo);
                         if (dialogResult == DialogResult.Yes)
                         {
-                            this.button1.Text = "閉じる";
+                            this.btnStop.Text = "閉じる";
                             bCloseButton = true;
                             StopConsoleProcess();
                         }
