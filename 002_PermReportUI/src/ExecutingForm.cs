@@ -462,16 +462,16 @@ namespace PermReportUI
         /// </summary>
         private void btnSave_Click(object sender, EventArgs e)
         {
-            var csv = new SaveFileDialog();
-            csv.DefaultExt = "txt"; 
-            csv.Filter = "Text Files(*.txt)|*.txt|All files (*.*)|*.*"; ;
-            csv.SupportMultiDottedExtensions = true;
-            csv.FileName = "PermissionReport_Log_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".txt";
-            csv.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
-            if (csv.ShowDialog() != DialogResult.OK) return;
+            var dialog = new SaveFileDialog();
+            dialog.DefaultExt = "txt"; 
+            dialog.Filter = "Text Files(*.txt)|*.txt|All files (*.*)|*.*";
+            dialog.SupportMultiDottedExtensions = true;
+            dialog.FileName = "PermissionReport_Log_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".txt";
+            dialog.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+            if (dialog.ShowDialog() != DialogResult.OK) return;
 
             // An existing file of the same name is replaced, as the dialog asked.
-            File.WriteAllText(csv.FileName, tbConsoleOut.Text);
+            File.WriteAllText(dialog.FileName, tbConsoleOut.Text);
 
         }
    }
