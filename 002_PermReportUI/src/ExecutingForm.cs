@@ -163,86 +163,82 @@ namespace PermReportUI
                 delegate (Object sender, EventArgs e)
                     {
                         // 終了イベント
-                        Action exit = null;
                         try
                         {
-                            if (exit == null)
+                            Action exit = () =>
                             {
-                                exit = () =>
+                                // Only the last URL (or a non-spgroup run) finishes the form.
+                                // For example, with "a,b,c" the exit handler chains twice
+                                // before reaching this branch.
+                                if (SelectedType != typeName.spgroup || listUrls.Count <= 1 || bCloseButton)
                                 {
-                                    // Only the last URL (or a non-spgroup run) finishes the form.
-                                    // For example, with "a,b,c" the exit handler chains twice
-                                    // before reaching this branch.
-                                    if (SelectedType != typeName.spgroup || listUrls.Count <= 1 || bCloseButton)
+                                    if (!Disposing && !IsDisposed)
                                     {
-                                        if (!Disposing && !IsDisposed)
-                                        {
-                                            // 終了メッセージ表示
-                                            tbConsoleOut.AppendText("End");
+                                        // 終了メッセージ表示
+                                        tbConsoleOut.AppendText("End");
 
-                                            // ProgressBarの進行を停止し、停止した状態で0にするとアニメーションが進まないので
-                                            progBar.MarqueeAnimationSpeed = 0; //AnimationをOffにして停止した状態に
+                                        // ProgressBarの進行を停止し、停止した状態で0にするとアニメーションが進まないので
+                                        progBar.MarqueeAnimationSpeed = 0; //AnimationをOffにして停止した状態に
 
-                                            btnStop.Text = "閉じる";
-                                        }
+                                        btnStop.Text = "閉じる";
+                                    }
 
-                                        // Exitcodeを取得し、0以外の時、エラー表示
-                                        int exitcode = -1;
-                                        try
-                                        {
-                                            // ExitCode throws if the process was disposed, for
-                                            // example by StopConsoleProcess. In that case the -1
-                                            // default is kept and the run is treated as failed.
-                                            exitcode = proc.ExitCode;
-                                        }
-                                        catch
-                                        {
-                                        }
-                                        if (exitcode == 0 && !bFailed)
-                                        {
-                                            // On success the results are shown modally and this
-                                            // form closes afterwards. Any failure instead leaves
-                                            // the log visible.
-                                            Form frmResult = new ResultsForm(OutputFilePath, DebugMode);
-                                            frmResult.StartPosition = FormStartPosition.Manual;
-                                            frmResult.Location = new System.Drawing.Point(Location.X + 30, Location.Y + 30);
-                                            frmResult.ShowDialog();
-                                            Close();
-                                        }
-                                        else
-                                        {
-                                            MessageBox.Show("権限取得時にエラーが発生したか、強制終了されました" + Environment.NewLine +
-                                                                "実行結果を確認してください。");
-
-                                        }
-                                        bCloseButton = true;
+                                    // Exitcodeを取得し、0以外の時、エラー表示
+                                    int exitcode = -1;
+                                    try
+                                    {
+                                        // ExitCode throws if the process was disposed, for
+                                        // example by StopConsoleProcess. In that case the -1
+                                        // default is kept and the run is treated as failed.
+                                        exitcode = proc.ExitCode;
+                                    }
+                                    catch
+                                    {
+                                    }
+                                    if (exitcode == 0 && !bFailed)
+                                    {
+                                        // On success the results are shown modally and this
+                                        // form closes afterwards. Any failure instead leaves
+                                        // the log visible.
+                                        Form frmResult = new ResultsForm(OutputFilePath, DebugMode);
+                                        frmResult.StartPosition = FormStartPosition.Manual;
+                                        frmResult.Location = new System.Drawing.Point(Location.X + 30, Location.Y + 30);
+                                        frmResult.ShowDialog();
+                                        Close();
                                     }
                                     else
                                     {
-                                        // 複数URLの場合
-                                        int exitcode = -1;
-                                        try
-                                        {
-                                            exitcode = proc.ExitCode;
-                                            // The finished process is released once its output
-                                            // has been read to the end.
-                                            proc.WaitForExit();
-                                            proc.Dispose();
-                                        }
-                                        catch
-                                        {
-                                        }
-                                        // The finished URL is dropped, so the list shrinks by one
-                                        // per run until Count is 1. A failed intermediate run
-                                        // makes the whole run end as failed after the last URL.
-                                        bFailed |= (exitcode != 0);
-                                        listUrls.RemoveAt(0);
+                                        MessageBox.Show("権限取得時にエラーが発生したか、強制終了されました" + Environment.NewLine +
+                                                            "実行結果を確認してください。");
 
-                                        // 連続して次の実行
-                                        ExecutePermReportConsole(args, listUrls[0], this.DebugMode ? WAIT_MSEC_DEBUG : WAIT_MSEC);
                                     }
-                                };
-                            }
+                                    bCloseButton = true;
+                                }
+                                else
+                                {
+                                    // 複数URLの場合
+                                    int exitcode = -1;
+                                    try
+                                    {
+                                        exitcode = proc.ExitCode;
+                                        // The finished process is released once its output
+                                        // has been read to the end.
+                                        proc.WaitForExit();
+                                        proc.Dispose();
+                                    }
+                                    catch
+                                    {
+                                    }
+                                    // The finished URL is dropped, so the list shrinks by one
+                                    // per run until Count is 1. A failed intermediate run
+                                    // makes the whole run end as failed after the last URL.
+                                    bFailed |= (exitcode != 0);
+                                    listUrls.RemoveAt(0);
+
+                                    // 連続して次の実行
+                                    ExecutePermReportConsole(args, listUrls[0], this.DebugMode ? WAIT_MSEC_DEBUG : WAIT_MSEC);
+                                }
+                            };
 
                             // 呼び出し先の関数は、一定時間の処理を行うため、BeginInvokeでコールバック処理でUI更新
                             this.BeginInvoke(exit);
