@@ -938,7 +938,7 @@ namespace PermReport
             }
             return ret;
         }
-        #endregion Last Function Stop
+        #endregion Private Method
 
         #region Prop Classes
 
