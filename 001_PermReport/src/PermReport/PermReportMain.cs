@@ -512,7 +512,7 @@ namespace PermReport
         }
         // over 5000 patch
         // Since ver 2.0.2.0
-        internal List<ItemPermission> getItemPermsInList(string WebUrl, ListPermissions listPerm, ref Guid ExistsOddItems)
+        internal List<ItemPermission> getItemPermsInList(string WebUrl, ListPermissions listPerm, ref Guid NextPageToken)
         {
             List<ItemPermission> ret = new List<ItemPermission>();
             // The key is the lowercase root path, so getListPerms must already have cached the
@@ -523,10 +523,10 @@ namespace PermReport
 
             // A token can be used only once: its saved position is removed as soon as it is read.
             // An unknown token throws KeyNotFoundException.
-            if (ExistsOddItems != Guid.Empty)
+            if (NextPageToken != Guid.Empty)
             {
-                currentPosition = _lstItemPos[ExistsOddItems];
-                _lstItemPos.Remove(ExistsOddItems);
+                currentPosition = _lstItemPos[NextPageToken];
+                _lstItemPos.Remove(NextPageToken);
             }
 
             var camlQuery = new CamlQuery()
@@ -586,15 +586,15 @@ namespace PermReport
 
             if (currentPosition == null)
             {
-                ExistsOddItems = Guid.Empty;
+                NextPageToken = Guid.Empty;
             }
             else
             {
                 // The server position is kept here and a new Guid is handed back, so the caller
                 // never holds the position object itself.
-                ExistsOddItems = Guid.NewGuid();
+                NextPageToken = Guid.NewGuid();
 
-                _lstItemPos.Add(ExistsOddItems, currentPosition);
+                _lstItemPos.Add(NextPageToken, currentPosition);
             }
 
             return ret;
