@@ -819,14 +819,14 @@ namespace PermReport
         /// principal, with all permission level names in ACLs. RoleAssignments must have been
         /// loaded with Member and RoleDefinitionBindings.
         /// </summary>
-        private static List<Role> setPermissionFromRoleAssignments(SecurableObject seqObj, string UsedBy)
+        private static List<Role> setPermissionFromRoleAssignments(SecurableObject secObj, string UsedBy)
         {
             List<Role> ret = null;
 
-            if (seqObj.HasUniqueRoleAssignments == true)
+            if (secObj.HasUniqueRoleAssignments == true)
             {
                 ret = new List<Role>();
-                foreach (RoleAssignment role in seqObj.RoleAssignments)
+                foreach (RoleAssignment role in secObj.RoleAssignments)
                 {
                     Role r = new Role()
                     {
