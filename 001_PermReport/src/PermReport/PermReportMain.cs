@@ -47,11 +47,7 @@ namespace PermReport
         {
             get
             {
-                string rootUrl = null;
-                Uri uri = new Uri(ctx.Url);
-                rootUrl = uri.GetLeftPart(UriPartial.Authority);
-
-                return rootUrl;
+                return new Uri(ctx.Url).GetLeftPart(UriPartial.Authority);
             }
         }
 
@@ -739,8 +735,7 @@ namespace PermReport
                 {
                     try
                     {
-                        GroupProperty groupProp;
-                        groupProp = new GroupProperty()
+                        GroupProperty groupProp = new GroupProperty()
                         {
                             GroupName = grp.Title,
                             Description = grp.Description,
@@ -904,8 +899,7 @@ namespace PermReport
                 {
                     if (SPGroupNamesForListCheck.ContainsKey(grp.Title) == true)
                     {
-                        GroupProperty groupProp;
-                        groupProp = new GroupProperty()
+                        GroupProperty groupProp = new GroupProperty()
                         {
                             GroupName = grp.Title,
                             Description = grp.Description,
